@@ -4,7 +4,7 @@ using Mirror;
 
 public class Timer {
   float startTime;
-  float numSeconds;
+  public float numSeconds;
   public Timer(float _seconds) {
     startTime = Time.time;
     numSeconds = _seconds;
@@ -104,6 +104,6 @@ public class ConnectingBarController : MonoBehaviour
     if (connected) { statusText.text = $"Reconnected Successsfully!"; return; }
     if (IsConnectingToServer()) { statusText.text = $"Reconnecting..."; return; }
     if (timeToReconnect == null) { return; }
-    statusText.text = $"You've been disconnected!\nTrying to reconnect in {Mathf.Ceil((1f-timeToReconnect.GetPercentComplete()) * secondsBetweenConnectionAttempts)} seconds...";
+    statusText.text = $"You've been disconnected!\nTrying to reconnect in {Mathf.Ceil((1f-timeToReconnect.GetPercentComplete()) * timeToReconnect.numSeconds)} seconds...";
   }
 }

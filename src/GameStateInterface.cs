@@ -18,7 +18,7 @@ public class GameStateInterface : NetworkBehaviour
 
    [SyncVar]public List<Player> players;
 
-  [SyncVar]public List<int> rooms = new List<int> { 0 };
+  public readonly SyncList<int> rooms = new SyncList<int> { 0 };
 
   public readonly SyncDictionary<int, User> userLookup = new SyncDictionary<int, User>();
   public readonly SyncList<ChatEntry> chatLog = new SyncList<ChatEntry>();
@@ -145,7 +145,7 @@ public class GameStateInterface : NetworkBehaviour
       // every room gets its own observer in the userlookup table
       User u = new User($"Room Observer {i}", Color.yellow, UserType.System);
       u.room = i;
-      userLookup.Add(-1000-i, u);
+      userLookup[-1000-i] = u;
     }
     Debug.Log($"New rooms: {rooms}");
 

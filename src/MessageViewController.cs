@@ -50,8 +50,8 @@ public class MessageViewController : MonoBehaviour
     for (int i=0; i< Mathf.Min(chats.Length,entries.Count); i++) {
       try {
         chats[i].SetChatMessage(entries[i]);
-      } catch {
-        Debug.LogError($"Error: index out of range. But why? {chats.Length} {i} {entries.Count}");
+      } catch (System.Exception e) {
+        Debug.LogError($"Error: could not show chat {i} of {entries.Count}: {e}");
       }
     }
     ForceRedraw();

@@ -69,6 +69,7 @@ public class ChatTests : IClassFixture<OpenAIStandIn>
     Assert.Equal(new[] { 0 }, state.rooms);
     Assert.Empty(state.chatLog);
     Program.Handle("breakout 2");
+    Program.Handle("breakout 2");  // again, without endbreakout
     foreach (int room in new[] { 1, 2 }) {
       Assert.Equal(2, state.GetUserList().Count(u => u.room == room && u.userType == UserType.Standard));
       Assert.Equal($"Room Observer {room}", state.userLookup[-1000 - room].username);
