@@ -159,11 +159,11 @@ public class GameStateInterface : NetworkBehaviour
     availableRooms.AddRange(newRooms); // get list of new rooms
 
     foreach(int cid in connectionIDs) {
-      int randomRoomIndex = availableRooms[UnityEngine.Random.Range(0,availableRooms.Count())]; // pick random one
+      int randomRoom = availableRooms[UnityEngine.Random.Range(0,availableRooms.Count())]; // pick random one
       // set user room:
-      UpdateUserRoom(cid, randomRoomIndex);
+      UpdateUserRoom(cid, randomRoom);
       NetworkServer.connections[cid].identity.GetComponent<Player>().RpcUpdateView();
-      availableRooms.Remove(randomRoomIndex);
+      availableRooms.Remove(randomRoom);
       if (availableRooms.Count == 0) { availableRooms.AddRange(newRooms);}    // refresh the available rooms list from newRooms
     }
 
